@@ -1,0 +1,22 @@
+using Enyim.Caching;
+using Enyim.Caching.Configuration;
+using Microsoft.Extensions.Configuration;
+
+namespace Sellerix.Cache.Base
+{
+    public class InitCache
+    {
+        /// <summary>
+        /// Each call builds a new client with default options and no logger; callers own and
+        /// dispose it.
+        /// </summary>
+        public static MemcachedClient Init()
+        {
+
+            var memConfig = new MemcachedClientConfiguration(null, new MemcachedClientOptions(), null, null, null);
+            var mem = new MemcachedClient(null, memConfig);
+
+            return mem;
+        }
+    }
+}
