@@ -61,8 +61,9 @@ namespace Sellerix.Cache.Base
             }
 
             // The index is rewritten only after all values are stored, and the version is bumped
-            // last, so a matching version implies the batch finished.
-            UpdateInnerKeys(dictionary.Keys, cacheClient);
+            // only once the index is stored, so a matching version implies the batch finished.
+            if (UpdateInnerKeys(dictionary.Keys, cacheClient) == false)
+                return false;
             SetVersion(cacheClient, newVersion);
             return true;
         }
@@ -81,8 +82,8 @@ namespace Sellerix.Cache.Base
                 {
                     //Если старый список не пустой
                     var obsoleteKeys = oldInnerKeys.Except(keys);
-                    // This also deletes the index entry itself, which the store below then
-                    // recreates.
+                    // This also trims them from the index entry, which the store below then
+                    // replaces.
                     Remove(obsoleteKeys, cacheClient);
                 }
             }
@@ -149,10 +150,10 @@ namespace Sellerix.Cache.Base
 
         public void Remove(IEnumerable<T> innerKeys, IMemcachedClient cacheClient)
         {
-            // Index updates are skipped per key; the whole index entry is dropped once afterwards.
+            // Index updates are skipped per key; the index is trimmed of them once afterwards.
             foreach (var k in innerKeys) Remove(k, cacheClient, false);
 
-            RemoveKeys(cacheClient);
+            cacheClient.Store(StoreMode.Set, GetInnerKey(), new HashSet<T>(GetInnerKeys(cacheClient).Except(innerKeys)));
         }
 
         public bool Remove(T innerKey, IMemcachedClient cacheClient, bool withInnerKey = true)

@@ -131,16 +131,17 @@ namespace Sellerix.Cache.Base.Tests
         }
 
         [Fact]
-        public void RemoveMany_DropsValuesAndWholeIndex()
+        public void RemoveMany_DropsValuesAndTrimsIndex()
         {
             var cache = new ItemCache(11);
             cache.TryUpdate(Items(1, 2), client, 1, out _);
 
             cache.Remove(new[] { 1 }, client);
             Assert.False(cache.TryGet(1, out _, client));
-            Assert.True(cache.TryGet(2, out _, client));
+            Assert.True(cache.ContainsKey(2, client));
+            Assert.Equal(new[] { 2 }, cache.GetInnerKeys(client));
+            Assert.True(cache.RemoveKeys(client));
             Assert.Empty(cache.GetInnerKeys(client));
-            Assert.False(cache.RemoveKeys(client));
         }
     }
 }
