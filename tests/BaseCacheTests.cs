@@ -138,7 +138,7 @@ namespace Sellerix.Cache.Base.Tests
 
             cache.Remove(new[] { 1 }, client);
             Assert.False(cache.TryGet(1, out _, client));
-            Assert.True(cache.ContainsKey(2, client));
+            Assert.True(cache.TryGet(2, out _, client));
             Assert.Equal(new[] { 2 }, cache.GetInnerKeys(client));
             Assert.True(cache.RemoveKeys(client));
             Assert.Empty(cache.GetInnerKeys(client));
