@@ -12,11 +12,8 @@ namespace Sellerix.Cache.Base
         /// </summary>
         public static MemcachedClient Init()
         {
-
             var memConfig = new MemcachedClientConfiguration(null, new MemcachedClientOptions(), null, null, null);
-            var mem = new MemcachedClient(null, memConfig);
-
-            return mem;
+            return new MemcachedClient(null, memConfig);
         }
     }
 }
