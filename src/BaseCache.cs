@@ -26,9 +26,9 @@ namespace Sellerix.Cache.Base
         {
             // A missing version entry reads as 0, so a caller holding 0 sees a valid version even
             // when nothing was ever stored.
-            if (!cacheClient.TryGet(GetVersionKey(), out object o))
+            if (!cacheClient.TryGet(GetVersionKey(), out object version))
                 return 0;
-            return (int)o;
+            return (int)version;
         }
 
         public bool SetVersion(IMemcachedClient cacheClient, int newVersion) =>
@@ -91,7 +91,7 @@ namespace Sellerix.Cache.Base
             {
             }
 
-            return cacheClient.Store(StoreMode.Set, GetInnerKey(), new HashSet<T>(keys));
+            return cacheClient.Store(StoreMode.Set, GetInnerKeysKey(), new HashSet<T>(keys));
         }
 
         #endregion
@@ -105,7 +105,7 @@ namespace Sellerix.Cache.Base
         {
             // A missing index yields an empty list, so the null check in UpdateInnerKeys never
             // sees null.
-            var innerKeys = cacheClient.Get<IEnumerable<T>>(GetInnerKey());
+            var innerKeys = cacheClient.Get<IEnumerable<T>>(GetInnerKeysKey());
             return innerKeys ?? new List<T>();
         }
 
@@ -153,7 +153,7 @@ namespace Sellerix.Cache.Base
             // Index updates are skipped per key; the index is trimmed of them once afterwards.
             foreach (var k in innerKeys) Remove(k, cacheClient, false);
 
-            cacheClient.Store(StoreMode.Set, GetInnerKey(), new HashSet<T>(GetInnerKeys(cacheClient).Except(innerKeys)));
+            cacheClient.Store(StoreMode.Set, GetInnerKeysKey(), new HashSet<T>(GetInnerKeys(cacheClient).Except(innerKeys)));
         }
 
         public bool Remove(T innerKey, IMemcachedClient cacheClient, bool withInnerKey = true)
@@ -172,15 +172,15 @@ namespace Sellerix.Cache.Base
         }
 
         public bool RemoveKeys(IMemcachedClient cacheClient) =>
-            cacheClient.Remove(GetInnerKey());
+            cacheClient.Remove(GetInnerKeysKey());
 
 
         private static string GetKey(byte key) => $"{KeyPrefix}.{key}";
 
         private string GetVersionKey() => $"{KeyPrefix}.v:{Key}";
 
-        private string GetInnerKey() => $"{GetKey(Key)}:Keys";
+        private string GetInnerKeysKey() => $"{GetKey(Key)}:Keys";
 
-        private string GetKey(T innerkey) => $"{GetKey(Key)}:{innerkey}";
+        private string GetKey(T innerKey) => $"{GetKey(Key)}:{innerKey}";
     }
 }
